@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using LormeDor.Front.Plugin.SbpPayMaster.Models.Transport.DTOs.Requests;
+using LormeDor.Front.Plugin.SbpPayMaster.Models.Transport.DTOs.Responses;
+using Newtonsoft.Json;
+using Resto.Front.Api;
+using Settings = LormeDor.Front.Plugin.SbpPayMaster.Properties.Settings;
+
+namespace LormeDor.Front.Plugin.SbpPayMaster.Models.Transport.DTOs
+{
+    /// <summary>
+    /// Client for the cloud transport API. The constructor fetches a token immediately and throws
+    /// if that fails.
+    /// </summary>
+    public class TransportApiClient
+    {
+        public static readonly string ApiKey = Settings.Default.transportApiKey;
+
+        public static readonly Guid OrganizationId = Settings.Default.transportOganisationId;
+
+        private string _token;
+
+        private readonly HttpClient webClient;
+
+        public TransportApiClient()
+        {
+            webClient = new HttpClient()
+            {
+                BaseAddress = new Uri("https://api-ru.iiko.services"),
+            };
+            GetToken();
+        }
+
+        /// <summary>
+        /// Bearer auth is set on shared default headers. The token request itself is sent without
+        /// it.
+        /// </summary>
+        private async Task<KeyValuePair<HttpStatusCode, string>> Request<T>(string url, T requestObject)
+        {
+            var requestObjectString = JsonConvert.SerializeObject(requestObject, Formatting.Indented);
+            var requestContent = new StringContent(requestObjectString, Encoding.UTF8, "application/json");
+
+            if (!url.Contains("access_token"))
+            {
+                webClient.DefaultRequestHeaders.Authorization =
+                    new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
+            }
+
+            var response = await webClient.PostAsync(url, requestContent);
+
+            if (!url.Contains("access_token"))
+            {
+                PluginContext.Log.Info(requestObjectString);
+            }
+
+            var responseStr = await response.Content.ReadAsStringAsync();
+
+            //Если токен не авторизовался, нового не будет выдавать.
+            if (response.StatusCode == HttpStatusCode.Unauthorized)
+            {
+                // A 401 for an unauthorized login is final and is thrown. Any other 401 is taken
+                // as an expired token: a new one is fetched and the call is repeated with no
+                // limit.
+                if (responseStr.Contains($"Login {ApiKey} is not authorized."))
+                {
+                    throw new Exception($"Login {ApiKey} is not authorized.");
+                }
+
+                //Когда истекает токен  - происходит 401 ошибка. Запрашиваем новый токен и делаем фласовый запрос.
+                GetToken();
+                return await Request<T>(url, requestObject);
+            }
+
+            return new KeyValuePair<HttpStatusCode, string>(response.StatusCode, responseStr);
+        }
+
+        private void GetToken()
+        {
+            _token = string.Empty;
+            // This blocks on an async call. The public methods below also block on .Result.
+            var result = Request<AccessTokenRequest>("/api/1/access_token", new AccessTokenRequest(ApiKey)).Result;
+            if (result.Key == HttpStatusCode.OK)
+            {
+                AccessToken response = JsonConvert.DeserializeObject<AccessToken>(result.Value);
+                _token = response.Token;
+                return;
+            }
+
+            throw new Exception("An error occurred while trying to get a _token.");
+        }
+
+        public StatusResponse CheckOrdersStatus(Guid correlationId)
+        {
+            var result = Request<OrderStatusRequest>("/api/1/commands/status",
+                new OrderStatusRequest(OrganizationId, correlationId)).Result;
+            // Non-OK responses are logged and returned as null. Callers check for null.
+            if (result.Key == HttpStatusCode.OK)
+            {
+                var response = JsonConvert.DeserializeObject<StatusResponse>(result.Value);
+                return response;
+            }
+
+            PluginContext.Log.Warn(result.Value);
+            return null;
+        }
+
+        public Response CloseDeliveryOrderByID(Guid orderId)
+        {
+            var result = Request<CloseOrderRequest>(
+                "/api/1/deliveries/close",
+                new CloseOrderRequest(OrganizationId, orderId)).Result;
+            if (result.Key == HttpStatusCode.OK)
+            {
+                var response = JsonConvert.DeserializeObject<Response>(result.Value);
+                return response;
+            }
+
+            PluginContext.Log.Warn(result.Value);
+            return null;
+        }
+    }
+}
