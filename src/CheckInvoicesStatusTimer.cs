@@ -10,7 +10,6 @@ using LormeDor.Front.Plugin.SbpPayMaster.Models.Transport.DTOs.Responses;
 using LormeDor.Front.Plugin.SbpPayMaster.Properties;
 using Newtonsoft.Json;
 using Resto.Front.Api;
-using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
@@ -90,6 +89,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
                             // First throws if the response holds an invoice that is not in the
                             // pending list. The catch below turns that into an error message.
                             var orderToCheck = OrdersToCheck.First(x => x.InvoiceNumber == invoice.OrderId);
+                            orderNumber = orderToCheck.OrderNumber;
                             PluginContext.Log.Info(
                                 $@"Invoce {invoice.OrderId} ({orderToCheck.OrderNumber}) has status {invoice.StateStr}({invoice.State})");
                             IOrder order;
@@ -105,13 +105,11 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
                                         break;
                                     }
 
-                                    // This is set only after the order is found. Paths that leave
-                                    // it empty pass Guid.Empty to DeleteOrderInfo.
                                     resOrderId = order.Id;
 
                                     // A deleted or already paid order has nothing left to book.
                                     // Only its tracking data is dropped.
-                                    if (order.Status == OrderStatus.DELETED)
+                                    if (order.Status == OrderStatus.Deleted)
                                     {
                                         PluginContext.Log.Info(
                                             "The order was previously deleted. Deleting order external data.");
@@ -119,7 +117,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
                                         break;
                                     }
 
-                                    if (order.Status == OrderStatus.PAID)
+                                    if (order.Status == OrderStatus.Closed)
                                     {
                                         PluginContext.Log.Info(
                                             "The order was previously closed. Deleting order external data.");
@@ -336,7 +334,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
                                     order = PluginContext.Operations.GetOrderById(resOrderId);
                                     var delo = order as IDeliveryOrder;
                                     if (delo != null && order.OrderType.OrderServiceType ==
-                                        Resto.Front.Api.Data.Organization.OrderServiceTypes.COURIER &&
+                                        Resto.Front.Api.Data.Organization.OrderServiceTypes.DeliveryCourier &&
                                         Properties.Settings.Default.closeDeliveryOrder)
                                     {
                                         // The comparison relies on the enum order of
@@ -398,7 +396,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
                                     // has its older status here.
                                     if (order is IDeliveryOrder &&
                                         order.OrderType.OrderServiceType ==
-                                        Resto.Front.Api.Data.Organization.OrderServiceTypes.COURIER &&
+                                        Resto.Front.Api.Data.Organization.OrderServiceTypes.DeliveryCourier &&
                                         Settings.Default.closeDeliveryOrder)
                                     {
                                         PluginContext.Log.Info("Closing order by apiTransport.");
@@ -448,13 +446,11 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
 
                                     break;
                                 }
-                                // For a SIGNED invoice, resOrderId is still Guid.Empty and
-                                // orderNumber is still 0 at this point.
                                 case (int) Invoce.InvoceStates.SIGNED:
                                 {
                                     PluginContext.Log.Info(
                                         $"Deleting order #{orderNumber} external data.");
-                                    OrderExternalDataHelper.DeleteOrderInfo(resOrderId);
+                                    OrderExternalDataHelper.DeleteOrderInfo(orderToCheck.OrderId);
                                     break;
                                 }
                             }

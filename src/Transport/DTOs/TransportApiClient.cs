@@ -30,7 +30,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.Transport.DTOs
         {
             webClient = new HttpClient()
             {
-                BaseAddress = new Uri("https://api-ru.iiko.services"),
+                BaseAddress = new Uri(Settings.Default.transportBaseUrl),
             };
             GetToken();
         }

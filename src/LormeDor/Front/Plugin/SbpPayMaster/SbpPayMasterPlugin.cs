@@ -388,12 +388,11 @@ namespace LormeDor.Front.Plugin.SbpPayMaster
                 try
                 {
                     // The setting is trimmed and lowercased before matching, so " Large " is
-                    // accepted. An unmatched value keeps the default. "extra large" with a space,
-                    // as shown in the log text, does not match "extralarge".
+                    // accepted. An unmatched value keeps the default.
                     string qrSizeSetting = new List<string> { "tiny", "small", "normal", "large", "extralarge" }.FirstOrDefault(x => x == Settings.Default.qrSize.Trim().ToLower());
                     if (string.IsNullOrEmpty(qrSizeSetting))
                     {
-                        PluginContext.Log.Info("Set to default, size can be one of the following: \"tiny\", \"small\", \"normal\", \"large\", \"extra large\".");
+                        PluginContext.Log.Info("Set to default, size can be one of the following: \"tiny\", \"small\", \"normal\", \"large\", \"extralarge\".");
                     }
                     else
                     {
