@@ -129,8 +129,6 @@ namespace FrontHost
         public IViewManager ViewManager { get; set; }
         public IFrontPlugin Plugin { get; private set; }
         public string ShutdownReason { get; private set; }
-        /// <summary>Orders that a cashier has open: an edit session touching them fails.</summary>
-        public ConcurrentDictionary<Guid, bool> LockedOrders { get; } = new ConcurrentDictionary<Guid, bool>();
         public ConcurrentQueue<string> Messages { get; } = new ConcurrentQueue<string>();
         public IReadOnlyList<IPaymentProcessor> PaymentSystems => _paymentSystems.ToList();
 
@@ -142,10 +140,7 @@ namespace FrontHost
         /// <summary>Hands this host to the plug-in and constructs it, as the POS does.</summary>
         public T Load<T>() where T : IFrontPlugin, new()
         {
-            PluginContext.Operations = this;
-            PluginContext.Notifications = this;
-            PluginContext.Log = this;
-            PluginContext.ShutdownHandler = Shutdown;
+            Attach();
             var plugin = new T();
             Plugin = plugin;
             if (ShutdownReason != null)
@@ -153,6 +148,14 @@ namespace FrontHost
                 Unload();
             }
             return plugin;
+        }
+
+        public void Attach()
+        {
+            PluginContext.Operations = this;
+            PluginContext.Notifications = this;
+            PluginContext.Log = this;
+            PluginContext.ShutdownHandler = Shutdown;
         }
 
         public void Unload()
@@ -192,10 +195,6 @@ namespace FrontHost
             var changed = changes.ToList();
             lock (_orders)
             {
-                if (changed.Any(c => LockedOrders.ContainsKey(c.OrderId)))
-                {
-                    throw new InvalidOperationException("One or more objects used in edit session are already in use");
-                }
                 foreach (var (orderId, change) in changed)
                 {
                     change((PosOrder)GetOrderById(orderId));
