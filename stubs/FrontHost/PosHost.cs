@@ -208,6 +208,14 @@ namespace FrontHost
 
         public void Apply(PosOrder order, Action<PosOrder> change) => Apply(new[] { (order.Id, change) });
 
+        /// <summary>A cashier's payment.</summary>
+        public void AddPayment(PosOrder order, IPaymentType type, decimal sum)
+        {
+            var session = new EditSession(this);
+            session.AddPaymentItem(sum, null, type, order);
+            Apply(session.Changes);
+        }
+
         /// <summary>
         /// Processes each unprocessed payment bound to a registered payment system through it
         /// (silently when asked and allowed), then closes the order if the payments cover it.

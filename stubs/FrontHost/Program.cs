@@ -79,11 +79,7 @@ namespace FrontHost
                     Console.WriteLine($"Order #{host.CreateOrder(decimal.Parse(words[1]), serviceType).Number}");
                     break;
                 case "payment":
-                    var type = host.GetPaymentType(string.Join(" ", words[2..^1]));
-                    var sum = decimal.Parse(words[^1]);
-                    var session = (EditSession)host.CreateEditSession();
-                    session.AddPaymentItem(sum, null, type, order);
-                    host.Apply(session.Changes);
+                    host.AddPayment(order, host.GetPaymentType(string.Join(" ", words[2..^1])), decimal.Parse(words[^1]));
                     break;
                 case "delivery":
                     var status = Enum.Parse<DeliveryStatus>(words[2], true);

@@ -103,16 +103,9 @@ namespace SbpPayMaster.Tests
             var order = Host.CreateOrder(sum, serviceType);
             foreach (var payment in payments)
             {
-                AddPayment(order, payment.Type, payment.Sum);
+                Host.AddPayment(order, payment.Type, payment.Sum);
             }
             return order;
-        }
-
-        public void AddPayment(PosOrder order, PaymentType type, decimal sum)
-        {
-            var session = (EditSession)Host.CreateEditSession();
-            session.AddPaymentItem(sum, null, type, order);
-            Host.Apply(session.Changes);
         }
 
         public BillCheque Bill(PosOrder order) => Host.PrintBill(order).Single();

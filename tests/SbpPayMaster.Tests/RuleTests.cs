@@ -99,13 +99,13 @@ namespace SbpPayMaster.Tests
             F.Bill(order);
             Assert.Equal(first, F.Record(order).InvoiceNumber);
 
-            F.AddPayment(order, F.Bonus, 100);
+            F.Host.AddPayment(order, F.Bonus, 100);
             var qr = F.Bill(order).BeforeFooter.Descendants("qrcode").Single().Value;
             Assert.Equal(long.Parse("5500" + first), F.Record(order).InvoiceNumber);
             Assert.Equal(200, F.Record(order).OrderResultSum);
             Assert.EndsWith("/pay/5500" + first, qr);
 
-            F.AddPayment(order, F.Bonus, 50);
+            F.Host.AddPayment(order, F.Bonus, 50);
             F.Bill(order);
             Assert.Equal(long.Parse("5501" + first), F.Record(order).InvoiceNumber);
         }
