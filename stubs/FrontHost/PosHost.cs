@@ -63,11 +63,14 @@ namespace FrontHost
 
         private void Add(IOrder order, Action<PosOrder> change) => Changes.Add((order.Id, change));
 
+        private void AddItem(IOrder order, decimal sum, IPaymentType paymentType, bool isPreliminary) =>
+            Add(order, o => o.Payments = o.Payments.Append(new PaymentItem(Guid.NewGuid(), sum, paymentType, PaymentStatus.New, isPreliminary)).ToList());
+
         public void AddPaymentItem(decimal sum, object additionalData, IPaymentType paymentType, IOrder order) =>
-            Add(order, o => o.Payments = o.Payments.Append(new PaymentItem(Guid.NewGuid(), sum, paymentType, PaymentStatus.New, false)).ToList());
+            AddItem(order, sum, paymentType, false);
 
         public void AddPreliminaryPaymentItem(decimal sum, object additionalData, IPaymentType paymentType, IDeliveryOrder order) =>
-            Add(order, o => o.Payments = o.Payments.Append(new PaymentItem(Guid.NewGuid(), sum, paymentType, PaymentStatus.New, true)).ToList());
+            AddItem(order, sum, paymentType, true);
 
         public void DeletePaymentItem(IPaymentItem paymentItem, IOrder order) => Add(order, o => Replace(o, paymentItem, null));
         public void DeletePreliminaryPaymentItem(IPaymentItem paymentItem, IDeliveryOrder order) => Add(order, o => Replace(o, paymentItem, null));
@@ -130,7 +133,10 @@ namespace FrontHost
         public IFrontPlugin Plugin { get; private set; }
         public string ShutdownReason { get; private set; }
         public ConcurrentQueue<string> Messages { get; } = new ConcurrentQueue<string>();
-        public IReadOnlyList<IPaymentProcessor> PaymentSystems => _paymentSystems.ToList();
+        public IReadOnlyList<IPaymentProcessor> PaymentSystems
+        {
+            get { lock (_paymentSystems) return _paymentSystems.ToList(); }
+        }
 
         public bool IsMainTerminal { get; }
         public string CompanyName { get; }
@@ -261,8 +267,12 @@ namespace FrontHost
             PaymentSystems.FirstOrDefault(p => p.PaymentSystemKey == ((PaymentType)type).PaymentSystemKey);
 
         /// <summary>Prints a bill: what each subscriber returns is printed with it.</summary>
-        public List<BillCheque> PrintBill(PosOrder order) =>
-            _billPrinting.ToList().Select(handler => handler(order.Id)).ToList();
+        public List<BillCheque> PrintBill(PosOrder order)
+        {
+            List<Func<Guid, BillCheque>> handlers;
+            lock (_billPrinting) handlers = _billPrinting.ToList();
+            return handlers.Select(handler => handler(order.Id)).ToList();
+        }
 
         public void CloseCafeSession() => _cafeSessionClosing.OnNext((null, ViewManager));
 
