@@ -42,6 +42,8 @@ namespace FrontHost
         /// <summary>Replaced, never changed in place, so a reader keeps a consistent list.</summary>
         public IReadOnlyList<IPaymentItem> Payments { get; set; } = new List<IPaymentItem>();
         public ConcurrentDictionary<string, string> ExternalData { get; } = new ConcurrentDictionary<string, string>();
+        /// <summary>A cashier holds the order open on the screen: the plug-in's edit sessions on it are refused.</summary>
+        public bool OpenByCashier { get; set; }
     }
 
     public class PosDeliveryOrder : PosOrder, IDeliveryOrder
@@ -324,7 +326,12 @@ namespace FrontHost
             {
                 throw new UnauthorizedAccessException("No credentials");
             }
-            Apply(((EditSession)editSession).Changes);
+            var changes = ((EditSession)editSession).Changes;
+            if (changes.Any(c => _orders[c.OrderId].OpenByCashier))
+            {
+                throw new InvalidOperationException("One or more objects used in edit session are already in use");
+            }
+            Apply(changes);
         }
 
         private void AddMessage(string kind, string message, string source)

@@ -33,7 +33,7 @@ namespace FrontHost
         public static readonly Guid BonusPaymentTypeId = new Guid("b0b0b0b0-0000-4000-8000-000000000001");
 
         public const string Help = "Commands: order <sum> <table|service|courier>, payment <n> <type> <sum>, delivery <n> <status>, " +
-            "bill <n>, close <n>, delete <n>, refund <n>, show <n>, session-close, quit";
+            "bill <n>, open <n>, leave <n>, close <n>, delete <n>, refund <n>, show <n>, session-close, quit";
 
         public static void Main(string[] args)
         {
@@ -94,6 +94,10 @@ namespace FrontHost
                             Console.WriteLine(part);
                         }
                     }
+                    break;
+                case "open":
+                case "leave":
+                    order.OpenByCashier = words[0] == "open";
                     break;
                 case "close":
                     host.Apply(order, o => host.Pay(o, false));
