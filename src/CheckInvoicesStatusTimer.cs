@@ -43,8 +43,8 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
             // step below is guarded by the same setting, so it never touches a null client.
             if (Settings.Default.closeDeliveryOrder) _transportApiClient = new TransportApiClient();
             // The setting is in seconds and the timer takes milliseconds: a value of 30 gives
-            // 30000 ms. AutoReset fires again even if the previous tick is still running, so ticks
-            // can overlap.
+            // 30000 ms. AutoReset fires again even if the previous tick is still running; such a
+            // tick is skipped while _isWorking is set.
             _timer = new System.Timers.Timer(Settings.Default.requestsTimeOut * 1000);
             _timer.Elapsed += OnTimedEvent;
             _timer.AutoReset = true;
@@ -54,6 +54,9 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
 
         private static void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
+            if (_isWorking)
+                return;
+            _isWorking = true;
             try
             {
                 var OrdersToCheck = OrderExternalDataHelper.GetOrdersToCheckList();
@@ -67,8 +70,9 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
                     SbpPayMasterPlugin.PayMasterClient.GetInvocesStatus(OrdersToCheck.Select(x => x.InvoiceNumber)
                         .ToList());
 
-                // Each invoice is retried while the POS reports the edit session objects as
-                // locked. The 3-second pause runs only between attempts, never before the first.
+                // Each invoice is tried up to 5 times while the POS reports the edit session objects
+                // as locked; a later tick tries again. The 3-second pause runs only between
+                // attempts, never before the first.
                 foreach (var invoice in invoices)
                 {
                     Guid resOrderId = Guid.Empty;
@@ -216,16 +220,15 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
                                                     }
                                                     else
                                                     {
-                                                        // The invoice amount is added to the existing sum,
-                                                        // not set as the new sum. For example, 300 already
-                                                        // booked plus a 200 invoice gives 500.
+                                                        // The existing payment is set to the invoice amount,
+                                                        // so a paid sum is never booked twice.
                                                         PluginContext.Operations.ChangePaymentItemSum(
-                                                            editedPayment.Sum + newSum,
+                                                            newSum,
                                                             editedPayment: editedPayment,
                                                             baseOrder: order,
                                                             credentials: _credentials);
                                                         PluginContext.Log.Info(
-                                                            $"Payment \"{SbpPayMasterPlugin.PayMasterPaymentType.Name}\" changed sum to {editedPayment.Sum + newSum}");
+                                                            $"Payment \"{SbpPayMasterPlugin.PayMasterPaymentType.Name}\" changed sum to {newSum}");
                                                     }
                                                 }
                                                 else
@@ -308,12 +311,12 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
                                                     else
                                                     {
                                                         PluginContext.Operations.ChangePaymentItemSum(
-                                                            editedPayment.Sum + newSum,
+                                                            newSum,
                                                             editedPayment: editedPayment,
                                                             baseOrder: order,
                                                             credentials: _credentials);
                                                         PluginContext.Log.Info(
-                                                            $"Payment \"{SbpPayMasterPlugin.PayMasterPaymentType.Name}\" changed sum to {editedPayment.Sum + newSum}");
+                                                            $"Payment \"{SbpPayMasterPlugin.PayMasterPaymentType.Name}\" changed sum to {newSum}");
                                                     }
                                                 }
                                                 else
@@ -487,7 +490,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
 
                             PluginContext.Log.Error($"{exception}");
                         }
-                    } while (responseError.Contains("One or more objects used in edit session are already in use"));
+                    } while (responseError.Contains("One or more objects used in edit session are already in use") && tr_counter < 5);
                 }
             }
             catch (Exception exception)
@@ -495,6 +498,10 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
                 // Catches everything else so a failure never escapes the timer thread. The next
                 // tick starts over.
                 PluginContext.Log.Error($"{exception}");
+            }
+            finally
+            {
+                _isWorking = false;
             }
         }
     }
