@@ -191,8 +191,9 @@ namespace LormeDor.Front.Plugin.SbpPayMaster
                             {
                                 // Continue jumps to the while check. refundStatus is still
                                 // "RefundInProcess" here, so polling restarts with a fresh count
-                                // of 10.
+                                // of 10; toRetry is reset so the outer loop ends with the polling.
                                 retry = 0;
+                                toRetry = false;
 
                                 continue;
                             }
@@ -208,10 +209,10 @@ namespace LormeDor.Front.Plugin.SbpPayMaster
                     }
                     while (refundStatus == "RefundInProcess");
                 }
-                catch (Exception exception)
+                catch (Exception exception) when (!(exception is OperationCanceledException))
                 {
-                    // Any failure, including a missing gateway response, lets the cashier retry
-                    // the whole lookup and refund.
+                    // Any failure but the cashier's cancel, including a missing gateway response,
+                    // lets the cashier retry the whole lookup and refund.
                     toRetry = viewManager.ShowYesNoCancelPopup("СПБ PayMaster",
                               $"Ошибка при возврате оплаты по заказу, {exception.Message}. " +
                               "Повторить попытку?\n" +
