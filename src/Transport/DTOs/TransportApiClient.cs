@@ -39,7 +39,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.Transport.DTOs
         /// Bearer auth is set on shared default headers. The token request itself is sent without
         /// it.
         /// </summary>
-        private async Task<KeyValuePair<HttpStatusCode, string>> Request<T>(string url, T requestObject)
+        private async Task<KeyValuePair<HttpStatusCode, string>> Request<T>(string url, T requestObject, bool isRepeated = false)
         {
             var requestObjectString = JsonConvert.SerializeObject(requestObject, Formatting.Indented);
             var requestContent = new StringContent(requestObjectString, Encoding.UTF8, "application/json");
@@ -63,16 +63,19 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.Transport.DTOs
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
                 // A 401 for an unauthorized login is final and is thrown. Any other 401 is taken
-                // as an expired token: a new one is fetched and the call is repeated with no
-                // limit.
+                // as an expired token: a new one is fetched and the call is repeated once. A token
+                // request or a repeated call returns its 401 to the caller.
                 if (responseStr.Contains($"Login {ApiKey} is not authorized."))
                 {
                     throw new Exception($"Login {ApiKey} is not authorized.");
                 }
 
                 //Когда истекает токен  - происходит 401 ошибка. Запрашиваем новый токен и делаем фласовый запрос.
-                GetToken();
-                return await Request<T>(url, requestObject);
+                if (!isRepeated && !url.Contains("access_token"))
+                {
+                    GetToken();
+                    return await Request<T>(url, requestObject, true);
+                }
             }
 
             return new KeyValuePair<HttpStatusCode, string>(response.StatusCode, responseStr);
