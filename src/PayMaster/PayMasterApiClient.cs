@@ -57,7 +57,12 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.PayMaster {
                 if (response.Contains("Неверный статус заказа")) {
                     throw new Exception("Try get QR for storned order");
                 }
-                return XmlSerializeHelper.DerializeResponse<GenerateQRResponse>(response).GenerateQrCode.Qr;
+                // Any other error comes without the QR element and is raised with its description.
+                var qrResponse = XmlSerializeHelper.DerializeResponse<GenerateQRResponse>(response);
+                if (qrResponse.GenerateQrCode == null) {
+                    throw new Exception(qrResponse.Retdesc);
+                }
+                return qrResponse.GenerateQrCode.Qr;
             }
             return null;
         }
@@ -69,7 +74,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.PayMaster {
             string reqn = CreateRequestNumber(orderNumber);
             string sign = GetHex(_posId + orderId.ToString() + reqn);
             var request = new CancelOrderRequest(reqn, sign, orderId);
-            string response = SentXmlObj(request, "/qpay/ApiService.svc/generate_qr_code").Result;
+            string response = SentXmlObj(request, "/qpay/ApiService.svc/cancel_order").Result;
             return XmlSerializeHelper.DerializeResponse<Response>(response).Retdesc;
         }
 
@@ -117,7 +122,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.PayMaster {
         /// </summary>
         private string GetHex(string s) {
             byte[] bytes = Encoding.UTF8.GetBytes(s + _secretKey);
-            byte[] hash = SHA256.Create().ComputeHash(bytes);
+            byte[] hash = SHA256.HashData(bytes);
             var builder = new StringBuilder(hash.Length * 2);
             foreach (byte b in hash) {
                 builder.AppendFormat("{0:X2}", b);

@@ -101,11 +101,12 @@ namespace SbpPayMaster.Tests
 
             Assert.Empty(F.ViewManager.Popups);
             Assert.Contains(order.Id, SbpPayMasterPlugin.StornedOrders);
-            // The gateway counted the refund: nothing is left to refund, and no new QR is given.
+            // The gateway counted the refund: nothing is left to refund. The storned order, its
+            // payment returned, gets no new QR.
             F.Host.PaymentSystems.Single().ReturnPayment(1, order.Id, F.Sbp.Id, Guid.NewGuid(), null, null, null, F.ViewManager, null);
             Assert.StartsWith("Возврат средств через СБП отменен", Assert.Single(F.ViewManager.Popups));
-            Assert.Contains("error: Не удалось сгенерировать QR.\nНевозможно сгенерировать QR для сторнированного заказа.",
-                F.MessagesDuring(() => F.Bill(order)));
+            Assert.Contains("warning: Невозможно сгенерировать QR для сторнированного заказа",
+                F.MessagesDuring(() => Assert.Null(F.Bill(order).BeforeFooter)));
         }
 
         [Fact]

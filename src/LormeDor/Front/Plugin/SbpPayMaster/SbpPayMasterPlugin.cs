@@ -162,17 +162,17 @@ namespace LormeDor.Front.Plugin.SbpPayMaster
                 _billCheque = new BillCheque();
                 var billCheque = new BillCheque();
                 var order = PluginContext.Operations.GetOrderById(orderId);
+                // A cancelled (storned) order gets no QR code. The list is cleared when the cafe
+                // session closes.
+                if (StornedOrders.Contains(orderId))
+                {
+                    PluginContext.Operations.AddWarningMessage("Невозможно сгенерировать QR для сторнированного заказа", PluginName);
+                    PluginContext.Log.Warn($"Order #{order.Number} ({order.Id}) not cheked. Order was storned earlier");
+                    return billCheque;
+                }
+
                 foreach (var payment in order.Payments.Where(x => x.Status != PaymentStatus.Deleted))
                 {
-                    // A cancelled (storned) order gets no QR code. The list is cleared when the
-                    // cafe session closes.
-                    if (StornedOrders.Contains(orderId))
-                    {
-                        PluginContext.Operations.AddWarningMessage("Невозможно сгенерировать QR для сторнированного заказа", PluginName);
-                        PluginContext.Log.Warn($"Order #{order.Number} ({order.Id}) not cheked. Order was storned earlier");
-                        return billCheque;
-                    }
-
                     // Without RemovePrepays any positive payment blocks the QR code, since the
                     // unpaid sum would not account for it.
                     if (!RemovePrepays && payment.Sum > 0)
@@ -489,6 +489,8 @@ namespace LormeDor.Front.Plugin.SbpPayMaster
         {
             // Disposing the subscriptions stops all notification handlers and unregisters the
             // payment system. The static fields keep their values.
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+            TaskScheduler.UnobservedTaskException -= TaskScheduler_UnobservedTaskException;
             foreach (var subscription in _subscriptions)
             {
                 subscription.Dispose();
