@@ -10,8 +10,11 @@ using System.Threading;
 using FrontHost;
 using LormeDor.Front.Plugin.SbpPayMaster;
 using LormeDor.Front.Plugin.SbpPayMaster.Models;
+using LormeDor.Front.Plugin.SbpPayMaster.Models.PayMaster;
 using LormeDor.Front.Plugin.SbpPayMaster.Properties;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Resto.Front.Api.Data.Cheques;
 using Resto.Front.Api.Data.Organization;
@@ -28,11 +31,13 @@ namespace SbpPayMaster.Tests
     public class RecordingViewManager : IViewManager
     {
         public readonly List<string> Popups = new List<string>();
+        /// <summary>The cashier's answer to a yes/no/cancel popup: null cancels.</summary>
+        public bool? Answer;
         public void ShowOkPopup(string title, string message) => Popups.Add(message);
         public bool? ShowYesNoCancelPopup(string title, string message)
         {
             Popups.Add(message);
-            return null;
+            return Answer;
         }
     }
 
@@ -96,6 +101,35 @@ namespace SbpPayMaster.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        /// <summary>A server of the test's own on loopback, for answers that the stand-ins never give.</summary>
+        public static WebApplication Serve(Action<WebApplication> map, out string url)
+        {
+            url = $"http://127.0.0.1:{FreePort()}";
+            var builder = WebApplication.CreateBuilder();
+            builder.WebHost.UseUrls(url);
+            builder.Logging.ClearProviders();
+            var app = builder.Build();
+            map(app);
+            app.StartAsync().Wait();
+            return app;
+        }
+
+        /// <summary>A gateway client for the given address, with the given request timeout.</summary>
+        public PayMasterApiClient GatewayClient(string url, int timeoutSeconds)
+        {
+            Settings.Default["baseUrl"] = url;
+            Settings.Default["requestsTimeOut"] = timeoutSeconds;
+            try
+            {
+                return new PayMasterApiClient();
+            }
+            finally
+            {
+                Settings.Default["baseUrl"] = GatewayUrl;
+                Settings.Default["requestsTimeOut"] = 2;
+            }
         }
 
         public PosOrder Order(decimal sum, OrderServiceTypes serviceType, params (PaymentType Type, decimal Sum)[] payments)

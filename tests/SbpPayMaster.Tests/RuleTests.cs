@@ -1,10 +1,15 @@
 using System;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using FrontHost;
 using LormeDor.Front.Plugin.SbpPayMaster;
 using LormeDor.Front.Plugin.SbpPayMaster.Models.PayMaster;
 using LormeDor.Front.Plugin.SbpPayMaster.Models.Transport.DTOs;
 using LormeDor.Front.Plugin.SbpPayMaster.Properties;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using PayMasterServer;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization;
 using Xunit;
@@ -160,22 +165,131 @@ namespace SbpPayMaster.Tests
         }
 
         [Fact]
-        public void TransportClient_WithUnauthorizedLogin_Throws()
+        public void Refund_StillPendingAfterTenPolls_OnCashiersYesPollsOnWithoutRequestingAgain()
+        {
+            var order = F.Order(100, OrderServiceTypes.DeliveryService);
+            F.Bill(order);
+            int refunds = 0;
+            var gateway = PluginFixture.Serve(app => app.MapPost(Gateway.Path + "refund_order",
+                () => Reply(++refunds > 10 ? "success" : "RefundInProcess")), out var url);
+            var client = SbpPayMasterPlugin.PayMasterClient;
+            F.ViewManager.Popups.Clear();
+            F.ViewManager.Answer = true;
+            try
+            {
+                SbpPayMasterPlugin.PayMasterClient = F.GatewayClient(url, 2);
+
+                F.Host.PaymentSystems.Single().ReturnPayment(100, order.Id, F.Sbp.Id, Guid.NewGuid(), null, null, null, F.ViewManager, null);
+
+                // Ten polls, the cashier's "yes", then one more poll that finds the refund done.
+                Assert.Equal(11, refunds);
+                Assert.StartsWith($"Ошибка при возврате оплаты по заказу({order.Number}), статус операции \"RefundInProcess\"",
+                    Assert.Single(F.ViewManager.Popups));
+                Assert.Contains(order.Id, SbpPayMasterPlugin.StornedOrders);
+            }
+            finally
+            {
+                F.ViewManager.Answer = null;
+                SbpPayMasterPlugin.PayMasterClient = client;
+                gateway.StopAsync().Wait();
+            }
+        }
+
+        [Fact]
+        public void LockedOrder_IsRetriedAFewTimes_ThenTheTickGoesOnAndALaterOneBooksIt()
+        {
+            var locked = F.Order(100, OrderServiceTypes.DeliveryService);
+            var other = F.Order(200, OrderServiceTypes.DeliveryService);
+            F.Bill(locked);
+            F.Bill(other);
+            locked.OpenByCashier = true;
+            try
+            {
+                F.Customer("pay", other);
+                F.Customer("pay", locked);
+
+                PluginFixture.WaitFor(() => other.Status == OrderStatus.Closed, 60);
+                Assert.Equal(OrderStatus.New, locked.Status);
+                Assert.Contains($"error: Не могу добавить внешний платеж СБП, необходимо выйти из-за заказа №{locked.Number}", F.Host.Messages);
+            }
+            finally
+            {
+                locked.OpenByCashier = false;
+            }
+            PluginFixture.WaitFor(() => locked.Status == OrderStatus.Closed, 60);
+        }
+
+        [Fact]
+        public void Timer_SkipsTicksWhileAnEarlierOneStillRuns()
+        {
+            F.Bill(F.Order(100, OrderServiceTypes.DeliveryService));
+            int polls = 0, pollsNow = 0;
+            bool overlapped = false;
+            var gateway = PluginFixture.Serve(app => app.MapPost(Gateway.Path + "get_outinvoices", async () =>
+            {
+                Interlocked.Increment(ref polls);
+                overlapped |= Interlocked.Increment(ref pollsNow) > 1;
+                await Task.Delay(5000);
+                Interlocked.Decrement(ref pollsNow);
+                return Reply("");
+            }), out var url);
+            var client = SbpPayMasterPlugin.PayMasterClient;
+            try
+            {
+                // Each poll takes five seconds, longer than the two-second interval.
+                SbpPayMasterPlugin.PayMasterClient = F.GatewayClient(url, 30);
+
+                PluginFixture.WaitFor(() => polls >= 2);
+                Assert.False(overlapped);
+            }
+            finally
+            {
+                SbpPayMasterPlugin.PayMasterClient = client;
+                gateway.StopAsync().Wait();
+            }
+        }
+
+        [Fact]
+        public void TransportClient_OnUnauthorized_ThrowsOrRepeatsOnceWithANewToken()
         {
             var url = $"http://127.0.0.1:{PluginFixture.FreePort()}";
             var other = TransportServer.TransportApi.Build(url, "other-login");
             other.StartAsync().Wait();
+            // Answers 401 with no login message: to every command, and to token requests once told to.
+            int tokens = 0, closes = 0;
+            bool rejectTokens = false;
+            var refusing = PluginFixture.Serve(app =>
+            {
+                app.MapPost("/api/1/access_token", () => rejectTokens ? Results.Unauthorized() : Results.Json(new { token = $"t{++tokens}" }));
+                app.MapPost("/api/1/deliveries/close", () => { closes++; return Results.Unauthorized(); });
+            }, out var refusingUrl);
             Settings.Default["transportBaseUrl"] = url;
             try
             {
                 var exception = Assert.Throws<AggregateException>(() => new TransportApiClient());
                 Assert.Equal("Login test-login is not authorized.", exception.InnerException.Message);
+
+                Settings.Default["transportBaseUrl"] = refusingUrl;
+                var client = new TransportApiClient();
+                var closing = Task.Run(() => client.CloseDeliveryOrderByID(Guid.NewGuid()));
+                Assert.Equal(0, Task.WaitAny(new Task[] { closing }, 10000));
+                Assert.Null(closing.Result);
+                Assert.Equal((2, 2), (tokens, closes));
+
+                rejectTokens = true;
+                var connecting = Task.Run(() => new TransportApiClient());
+                Assert.Equal(0, Task.WaitAny(new Task[] { connecting }, 10000));
+                Assert.Equal("An error occurred while trying to get a _token.", connecting.Exception.InnerException.Message);
             }
             finally
             {
                 Settings.Default["transportBaseUrl"] = F.TransportUrl;
                 other.StopAsync().Wait();
+                refusing.StopAsync().Wait();
             }
         }
+
+        private static IResult Reply(string retdesc) =>
+            Results.Content($"<w3s.response><reqn>1</reqn><retval>0</retval><retdesc>{retdesc}</retdesc></w3s.response>", "text/xml");
     }
 }
