@@ -80,26 +80,26 @@ namespace LormeDor.Front.Plugin.SbpPayMaster
                 // Empty-guid entries are skipped quietly. Unparsable ids or ids missing from the
                 // payment types are reported one by one, and the rest of the list is still
                 // processed.
-                foreach (var forcedPaymentTypesId in Settings.Default.forcedPaymentsTypesIds)
+                foreach (var forcedPaymentTypeId in Settings.Default.forcedPaymentsTypesIds)
                 {
                     try
                     {
-                        var paymentTypeid = Guid.Parse(forcedPaymentTypesId);
-                        if (paymentTypeid == Guid.Empty)
+                        var paymentTypeId = Guid.Parse(forcedPaymentTypeId);
+                        if (paymentTypeId == Guid.Empty)
                         {
                             continue;
                         }
 
-                        if(!paymentTypes.Any(x => x.Id == paymentTypeid))
+                        if(!paymentTypes.Any(x => x.Id == paymentTypeId))
                         {
                             throw new Exception("Не удалось найти активный тип оплаты.");
                         }
 
-                        ForcedPaymentTypesIds.Add(paymentTypeid);
+                        ForcedPaymentTypesIds.Add(paymentTypeId);
                     }
                     catch (Exception ex)
                     {
-                        PluginContext.Operations.AddErrorMessage("Ошибка при попытке проверить тип оплаты по Id(" + forcedPaymentTypesId + ").\n" + ex.Message, PluginName);
+                        PluginContext.Operations.AddErrorMessage("Ошибка при попытке проверить тип оплаты по Id(" + forcedPaymentTypeId + ").\n" + ex.Message, PluginName);
                         PluginContext.Log.Error($"{ex}");
                     }
                 }
@@ -225,7 +225,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster
                     CheckToUpdateOrderInvoiceNumber(orderToCheck, order);
                 }
 
-                _billCheque = AddedQrToBillCheque(_billCheque, orderToCheck);
+                _billCheque = AddQrToBillCheque(_billCheque, orderToCheck);
             }
             catch (Exception ex)
             {
@@ -235,7 +235,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster
             return _billCheque;
         }
 
-        private BillCheque AddedQrToBillCheque(BillCheque billCheque, OrderToCheck orderToCheck)
+        private BillCheque AddQrToBillCheque(BillCheque billCheque, OrderToCheck orderToCheck)
         {
             try
             {
@@ -356,7 +356,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster
                 PluginContext.Log.Info("======= Is " + (_isMainTerminal ? "" : "NOT ") + "Main Terminal =======");
 
                 var openOrders = PluginContext.Operations.GetOrders(false, false);
-                var msg1 = "Open orders:";
+                var openOrdersMessage = "Open orders:";
                 var openOrdersCount = 0;
                 if (openOrders != null && openOrders.Count() > 0)
                 {
@@ -365,10 +365,10 @@ namespace LormeDor.Front.Plugin.SbpPayMaster
                         try
                         {
                             openOrdersCount++;
-                            var ordrerType = (openOrder is IDeliveryOrder) ? "Delivery order" : "Table order";
+                            var orderType = (openOrder is IDeliveryOrder) ? "Delivery order" : "Table order";
                             var deliveryId = (openOrder is IDeliveryOrder) ? "(" + (openOrder as IDeliveryOrder).DeliveryId + ")" : "";
-                            msg1 += string.Format("\n{0}.{1}#{2} ({3}){4} - status \"{5}\", type \"{6}\" ({7})",
-                                openOrdersCount, ordrerType, openOrder?.Number, openOrder?.Id, deliveryId, openOrder.Status,
+                            openOrdersMessage += string.Format("\n{0}.{1}#{2} ({3}){4} - status \"{5}\", type \"{6}\" ({7})",
+                                openOrdersCount, orderType, openOrder?.Number, openOrder?.Id, deliveryId, openOrder.Status,
                                     openOrder.OrderType?.Name, openOrder.OrderType?.OrderServiceType);
                         }
                         catch (Exception ex)
@@ -376,7 +376,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster
                             PluginContext.Log.Error($"{ex}");
                         }
                     }
-                    PluginContext.Log.Info(msg1);
+                    PluginContext.Log.Info(openOrdersMessage);
                 }
                 else
                 {
