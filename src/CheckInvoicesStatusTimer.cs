@@ -59,15 +59,15 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
             _isWorking = true;
             try
             {
-                var OrdersToCheck = OrderExternalDataHelper.GetOrdersToCheckList();
+                var ordersToCheck = OrderExternalDataHelper.GetOrdersToCheckList();
                 // Returning early on an empty list avoids a remote status call with no invoice
                 // numbers.
-                if (OrdersToCheck == null || OrdersToCheck.Count() < 1)
+                if (ordersToCheck == null || ordersToCheck.Count() < 1)
                     return;
 
                 PluginContext.Log.Info($"Trying to check invoces...");
                 var invoices =
-                    SbpPayMasterPlugin.PayMasterClient.GetInvocesStatus(OrdersToCheck.Select(x => x.InvoiceNumber)
+                    SbpPayMasterPlugin.PayMasterClient.GetInvocesStatus(ordersToCheck.Select(x => x.InvoiceNumber)
                         .ToList());
 
                 // Each invoice is tried up to 5 times while the POS reports the edit session objects
@@ -75,24 +75,24 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
                 // attempts, never before the first.
                 foreach (var invoice in invoices)
                 {
-                    Guid resOrderId = Guid.Empty;
+                    Guid orderId = Guid.Empty;
                     long orderNumber = 0;
                     string responseError = string.Empty;
-                    int tr_counter = 0;
+                    int attempt = 0;
                     do
                     {
-                        if (tr_counter != 0)
+                        if (attempt != 0)
                         {
                             Thread.Sleep(3000);
                         }
 
-                        tr_counter++;
+                        attempt++;
                         try
                         {
                             responseError = string.Empty;
                             // First throws if the response holds an invoice that is not in the
                             // pending list. The catch below turns that into an error message.
-                            var orderToCheck = OrdersToCheck.First(x => x.InvoiceNumber == invoice.OrderId);
+                            var orderToCheck = ordersToCheck.First(x => x.InvoiceNumber == invoice.OrderId);
                             orderNumber = orderToCheck.OrderNumber;
                             PluginContext.Log.Info(
                                 $@"Invoce {invoice.OrderId} ({orderToCheck.OrderNumber}) has status {invoice.StateStr}({invoice.State})");
@@ -109,7 +109,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
                                         break;
                                     }
 
-                                    resOrderId = order.Id;
+                                    orderId = order.Id;
 
                                     // A deleted or already paid order has nothing left to book.
                                     // Only its tracking data is dropped.
@@ -117,7 +117,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
                                     {
                                         PluginContext.Log.Info(
                                             "The order was previously deleted. Deleting order external data.");
-                                        OrderExternalDataHelper.DeleteOrderInfo(resOrderId);
+                                        OrderExternalDataHelper.DeleteOrderInfo(orderId);
                                         break;
                                     }
 
@@ -125,7 +125,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
                                     {
                                         PluginContext.Log.Info(
                                             "The order was previously closed. Deleting order external data.");
-                                        OrderExternalDataHelper.DeleteOrderInfo(resOrderId);
+                                        OrderExternalDataHelper.DeleteOrderInfo(orderId);
                                         break;
                                     }
 
@@ -334,46 +334,46 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
 
                                     // The order is re-read so the status checks below see the
                                     // payments booked above.
-                                    order = PluginContext.Operations.GetOrderById(resOrderId);
-                                    var delo = order as IDeliveryOrder;
-                                    if (delo != null && order.OrderType.OrderServiceType ==
+                                    order = PluginContext.Operations.GetOrderById(orderId);
+                                    var delivery = order as IDeliveryOrder;
+                                    if (delivery != null && order.OrderType.OrderServiceType ==
                                         Resto.Front.Api.Data.Organization.OrderServiceTypes.DeliveryCourier &&
-                                        Properties.Settings.Default.closeDeliveryOrder)
+                                        Settings.Default.closeDeliveryOrder)
                                     {
                                         // The comparison relies on the enum order of
                                         // DeliveryStatus. Only ON_WAY can move straight to
                                         // delivered. Earlier statuses only warn staff, and the
                                         // order stays tracked so a later tick can retry.
-                                        if (delo.DeliveryStatus < DeliveryStatus.ON_WAY)
+                                        if (delivery.DeliveryStatus < DeliveryStatus.ON_WAY)
                                         {
                                             PluginContext.Operations.AddWarningMessage(
                                                 string.Format(
                                                     "Не могу перевести заказ №{0} в статус \"Доставлен\"\nПереведите заказ в статус \"Отправлен\"",
                                                     order.Number), "SBPPayMaster");
                                         }
-                                        else if (delo.DeliveryStatus == DeliveryStatus.ON_WAY)
+                                        else if (delivery.DeliveryStatus == DeliveryStatus.ON_WAY)
                                         {
                                             var editSession = PluginContext.Operations.CreateEditSession();
-                                            editSession.SetDeliveryDelivered(delo);
+                                            editSession.SetDeliveryDelivered(delivery);
                                             editSession.ChangeDeliveryActualDeliverTime(DateTime.Now.ToLocalTime(),
-                                                delo);
+                                                delivery);
                                             PluginContext.Operations.SubmitChanges(_credentials, editSession);
                                             PluginContext.Log.Info("Order responseTransaction changed to delivered");
                                         }
-                                        else if (delo.DeliveryStatus > DeliveryStatus.DELIVERED)
+                                        else if (delivery.DeliveryStatus > DeliveryStatus.DELIVERED)
                                         {
                                             PluginContext.Operations.AddWarningMessage(
                                                 string.Format(
                                                     "Не могу перевести заказ №{0} в статус \"Доставлен\".\nЗаказ закрыт или отменен",
                                                     order.Number), "SBPPayMaster");
                                             PluginContext.Log.Info(
-                                                $"Deleting order #{orderNumber} external data. Order status = {delo.DeliveryStatus}");
-                                            OrderExternalDataHelper.DeleteOrderInfo(resOrderId);
+                                                $"Deleting order #{orderNumber} external data. Order status = {delivery.DeliveryStatus}");
+                                            OrderExternalDataHelper.DeleteOrderInfo(orderId);
                                         }
                                     }
                                     else
                                     {
-                                        order = PluginContext.Operations.GetOrderById(resOrderId);
+                                        order = PluginContext.Operations.GetOrderById(orderId);
                                         try
                                         {
                                             // Non-courier orders are closed locally. A lock
@@ -490,7 +490,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
 
                             PluginContext.Log.Error($"{exception}");
                         }
-                    } while (responseError.Contains("One or more objects used in edit session are already in use") && tr_counter < 5);
+                    } while (responseError.Contains("One or more objects used in edit session are already in use") && attempt < 5);
                 }
             }
             catch (Exception exception)
