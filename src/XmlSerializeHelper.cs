@@ -36,7 +36,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models
             return result.OuterXml;
         }
 
-        public static T DerializeResponse<T>(string rawResponse)
+        public static T DeserializeResponse<T>(string rawResponse)
         {
             XmlSerializer serializer = new XmlSerializer(typeof(T));
             using (StringReader reader = new StringReader(rawResponse))

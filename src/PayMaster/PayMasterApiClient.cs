@@ -20,7 +20,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.PayMaster {
             ? Properties.Settings.Default.posCode.ToString().Substring(0, 4)
             : Properties.Settings.Default.posCode.ToString();
 
-        private readonly HttpClient _webClient;
+        private readonly HttpClient _httpClient;
         private readonly string _posId;
         private readonly string _secretKey;
 
@@ -31,7 +31,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.PayMaster {
         public PayMasterApiClient() {
             _posId = Properties.Settings.Default.posId;
             _secretKey = Properties.Settings.Default.secretKey;
-            _webClient = new HttpClient {
+            _httpClient = new HttpClient {
                 BaseAddress = new Uri(Properties.Settings.Default.baseUrl),
                 Timeout = TimeSpan.FromSeconds(Properties.Settings.Default.requestsTimeOut)
             };
@@ -49,7 +49,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.PayMaster {
                 string sign = GetHex(_posId + orderId.ToString() + "sbp" + reqn);
                 var request = new GenerateQRRequest(reqn, sign, _posId, orderId, sum);
                 // Blocks on the async call; an HTTP failure surfaces from Result as an exception.
-                string response = SentXmlObj(request, "/qpay/ApiService.svc/generate_qr_code").Result;
+                string response = SendXmlObject(request, "/qpay/ApiService.svc/generate_qr_code").Result;
                 if (response.Contains("<dev_message>internal error</dev_message>")) {
                     continue;
                 }
@@ -58,7 +58,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.PayMaster {
                     throw new Exception("Try get QR for storned order");
                 }
                 // Any other error comes without the QR element and is raised with its description.
-                var qrResponse = XmlSerializeHelper.DerializeResponse<GenerateQRResponse>(response);
+                var qrResponse = XmlSerializeHelper.DeserializeResponse<GenerateQRResponse>(response);
                 if (qrResponse.GenerateQrCode == null) {
                     throw new Exception(qrResponse.Retdesc);
                 }
@@ -74,8 +74,8 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.PayMaster {
             string reqn = CreateRequestNumber(orderNumber);
             string sign = GetHex(_posId + orderId.ToString() + reqn);
             var request = new CancelOrderRequest(reqn, sign, orderId);
-            string response = SentXmlObj(request, "/qpay/ApiService.svc/cancel_order").Result;
-            return XmlSerializeHelper.DerializeResponse<Response>(response).Retdesc;
+            string response = SendXmlObject(request, "/qpay/ApiService.svc/cancel_order").Result;
+            return XmlSerializeHelper.DeserializeResponse<Response>(response).Retdesc;
         }
 
         public List<Invoices> GetInvocesStatus(List<long> ordersIds) {
@@ -83,8 +83,8 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.PayMaster {
             string reqn = string.Format("{0}{1}", _posCode, _reqRandom.Next(1, 100));
             string sign = GetHex(_posId + reqn);
             var request = new InvoicesRequest(reqn, sign, _posId, ordersIds);
-            string response = SentXmlObj(request, "/qpay/ApiService.svc/get_outinvoices").Result;
-            return XmlSerializeHelper.DerializeResponse<InvoicesResponse>(response).Invoices;
+            string response = SendXmlObject(request, "/qpay/ApiService.svc/get_outinvoices").Result;
+            return XmlSerializeHelper.DeserializeResponse<InvoicesResponse>(response).Invoices;
         }
 
         /// <summary>
@@ -97,7 +97,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.PayMaster {
                 string reqn = CreateRequestNumber(orderNumber);
                 string sign = GetHex(_posId + orderId.ToString() + reqn);
                 var request = new RefundOrderRequest(reqn, sign, _posId, orderId, sum);
-                Response response = XmlSerializeHelper.DerializeResponse<Response>(SentXmlObj(request, "/qpay/ApiService.svc/refund_order").Result);
+                Response response = XmlSerializeHelper.DeserializeResponse<Response>(SendXmlObject(request, "/qpay/ApiService.svc/refund_order").Result);
                 status = response.Retdesc;
                 if (response.Retdesc != "internal error" && response.Retdesc != "Внутренняя ошибка сервиса") {
                     break;
@@ -130,11 +130,11 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.PayMaster {
             return builder.ToString().ToLower();
         }
 
-        private async Task<string> SentXmlObj<T>(T xmlObjToSent, string requestUri) {
-            string xml = XmlSerializeHelper.SerializeRequest(xmlObjToSent);
+        private async Task<string> SendXmlObject<T>(T xmlObjectToSend, string requestUri) {
+            string xml = XmlSerializeHelper.SerializeRequest(xmlObjectToSend);
             var content = new StringContent(xml, Encoding.UTF8, "text/xml");
             PluginContext.Log.Info("Request to PayMaster:\n '" + xml + "'");
-            HttpResponseMessage response = await _webClient.PostAsync(requestUri, content);
+            HttpResponseMessage response = await _httpClient.PostAsync(requestUri, content);
             // Any non-success status throws, so callers never parse an error body from here.
             if (!response.IsSuccessStatusCode) {
                 throw new Exception("Unable to execute POST request:\n" + response?.ToString());

@@ -59,9 +59,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.PayMaster.DTOs {
             Orderid = orderNumber;
             Amount = sum;
             Ptype = "sbp";
-            DateTime date = DateTime.Now;
-            date = date.AddHours(5);
-            Dateexp = date.ToString("yyyyMMdd HH:mm:ss");
+            Dateexp = DateTime.Now.AddHours(5).ToString("yyyyMMdd HH:mm:ss");
 
         }
     }

@@ -24,11 +24,11 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.Transport.DTOs
 
         private string _token;
 
-        private readonly HttpClient webClient;
+        private readonly HttpClient _httpClient;
 
         public TransportApiClient()
         {
-            webClient = new HttpClient()
+            _httpClient = new HttpClient()
             {
                 BaseAddress = new Uri(Settings.Default.transportBaseUrl),
             };
@@ -46,11 +46,11 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.Transport.DTOs
 
             if (!url.Contains("access_token"))
             {
-                webClient.DefaultRequestHeaders.Authorization =
+                _httpClient.DefaultRequestHeaders.Authorization =
                     new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
             }
 
-            var response = await webClient.PostAsync(url, requestContent);
+            var response = await _httpClient.PostAsync(url, requestContent);
 
             if (!url.Contains("access_token"))
             {
@@ -88,8 +88,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.Transport.DTOs
             var result = Request<AccessTokenRequest>("/api/1/access_token", new AccessTokenRequest(ApiKey)).Result;
             if (result.Key == HttpStatusCode.OK)
             {
-                AccessToken response = JsonConvert.DeserializeObject<AccessToken>(result.Value);
-                _token = response.Token;
+                _token = JsonConvert.DeserializeObject<AccessToken>(result.Value).Token;
                 return;
             }
 
@@ -103,8 +102,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.Transport.DTOs
             // Non-OK responses are logged and returned as null. Callers check for null.
             if (result.Key == HttpStatusCode.OK)
             {
-                var response = JsonConvert.DeserializeObject<StatusResponse>(result.Value);
-                return response;
+                return JsonConvert.DeserializeObject<StatusResponse>(result.Value);
             }
 
             PluginContext.Log.Warn(result.Value);
@@ -118,8 +116,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.Transport.DTOs
                 new CloseOrderRequest(OrganizationId, orderId)).Result;
             if (result.Key == HttpStatusCode.OK)
             {
-                var response = JsonConvert.DeserializeObject<Response>(result.Value);
-                return response;
+                return JsonConvert.DeserializeObject<Response>(result.Value);
             }
 
             PluginContext.Log.Warn(result.Value);
