@@ -15,7 +15,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.PayMaster.DTOs {
         public string Posid { get; set; }
 
         [XmlElement(ElementName = "generate_qr_code")]
-        public GenerateQrCode GenerateQrCodeR { get; set; }
+        public GenerateQrCode GenerateQrCode { get; set; }
 
         public GenerateQRRequest() { }
 
@@ -26,7 +26,7 @@ namespace LormeDor.Front.Plugin.SbpPayMaster.Models.PayMaster.DTOs {
             Reqn = reqn;
             Sign = sign;
             Posid = terminalId;
-            GenerateQrCodeR = new GenerateQrCode(orderNumber, sum);
+            GenerateQrCode = new GenerateQrCode(orderNumber, sum);
         }
     }
 
